@@ -198,6 +198,8 @@ namespace RFID
                 Thread.Sleep(100);
             }
 
+            t.Dispose();
+
             // Fewer than 5 bytes cannot form any frame, so that case is treated as no reply.
             if (rcvCnt >= 5)
             {

@@ -127,5 +127,16 @@ namespace RFID.Tests
             Assert.Equal(0, comm.ID_GetId(buf, out len, out err));
             Assert.Equal(id, buf[..len]);
         }
+
+        [Fact]
+        public void EarlierCallsTimerDoesNotEndALaterWait()
+        {
+            ThreadPool.SetMinThreads(16, 16);
+            Assert.Equal(0, comm.Sys_SetBuzzer(1, out err));
+            Stopwatch watch = Stopwatch.StartNew();
+            Assert.Equal(0, comm.Sys_SetBuzzer(1, out err));
+            Thread.Sleep(1450 - (int)watch.ElapsedMilliseconds);
+            Assert.Equal(0, comm.Sys_SetBuzzer(1, out err));
+        }
     }
 }
