@@ -131,7 +131,6 @@ namespace RFID.Tests
         [Fact]
         public void EarlierCallsTimerDoesNotEndALaterWait()
         {
-            ThreadPool.SetMinThreads(16, 16);
             Assert.Equal(0, comm.Sys_SetBuzzer(1, out err));
             Stopwatch watch = Stopwatch.StartNew();
             Assert.Equal(0, comm.Sys_SetBuzzer(1, out err));
