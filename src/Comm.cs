@@ -22,21 +22,21 @@ namespace RFID
         const byte STX = 0xAA;
         const byte ETX = 0XBB;
 
-        const byte CMD_SYS_HWVERSION = (byte)0x51;
-        const byte CMD_SYS_BUZZER = (byte)0x52;
-        const byte CMD_SYS_LED = (byte)0x53;
-        const byte CMD_SYS_ANT = (byte)0x54;
+        const byte CMD_SYS_HWVERSION = 0x51;
+        const byte CMD_SYS_BUZZER = 0x52;
+        const byte CMD_SYS_LED = 0x53;
+        const byte CMD_SYS_ANT = 0x54;
 
-        const byte CMD_HITAGS_READFDXB = (byte)0x56;
-        const byte CMD_HITAGS_GETID = (byte)0x57;
-        const byte CMD_HITAGS_REQUEST = (byte)0x58;
-        const byte CMD_HITAGS_SELECT = (byte)0x59;
-        const byte CMD_HITAGS_READPAGE = (byte)0x5A;
-        const byte CMD_HITAGS_WRITEPAGE = (byte)0x5B;
-        const byte CMD_HITAGS_QUIET = (byte)0x5C;
-        const byte CMD_HITAGS_FMT2FDXB = (byte)0x5D;
-        const byte CMD_HITAGS_FMT2ID = (byte)0x5E;
-        const byte CMD_HITAGS_LOCKPAGE = (byte)0x60;
+        const byte CMD_HITAGS_READFDXB = 0x56;
+        const byte CMD_HITAGS_GETID = 0x57;
+        const byte CMD_HITAGS_REQUEST = 0x58;
+        const byte CMD_HITAGS_SELECT = 0x59;
+        const byte CMD_HITAGS_READPAGE = 0x5A;
+        const byte CMD_HITAGS_WRITEPAGE = 0x5B;
+        const byte CMD_HITAGS_QUIET = 0x5C;
+        const byte CMD_HITAGS_FMT2FDXB = 0x5D;
+        const byte CMD_HITAGS_FMT2ID = 0x5E;
+        const byte CMD_HITAGS_LOCKPAGE = 0x60;
      
         SerialPort port;
 
