@@ -153,7 +153,7 @@ namespace RFID
             System.Timers.Timer t = new System.Timers.Timer(1500);
             t.Elapsed += new ElapsedEventHandler(Timer_Elapsed);
             t.AutoReset = false;//不自动
-            t.Enabled = true;//是否执行System.TimeS事件
+            t.Enabled = true;//是否执行System.Timers.Timer.Elapsed事件
 
             isTimeout = false;
 
